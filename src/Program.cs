@@ -22,6 +22,7 @@ namespace viewer
 				IsoReader.IsoMode mode = (IsoReader.IsoMode)Enum.Parse(typeof(IsoReader.IsoMode), args[1]);
 				if (!Enum.IsDefined(mode))
 					throw new ArgumentException("Invalid mode " + args[1]);
+				long id = args.Length == 4 ? long.Parse(args[2]) : -1;
 
 				using (IsoReader iso = new IsoReader(args[0], mode))
 				{
@@ -37,7 +38,7 @@ namespace viewer
 
 						if (args.Length == 2)
 							Console.WriteLine(f.FileId + "\t" + f.Index + "\t" + f.Sector + "\t" + f.Length);
-						else if (f.FileId == long.Parse(args[2]))
+						else if (f.FileId == id)
 						{
 							byte[] buf = new byte[f.Length];
 							iso.SeekSector(f.Sector);
