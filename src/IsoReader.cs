@@ -142,7 +142,7 @@ namespace viewer
 			else if (origin == SeekOrigin.Current)
 				offset = position + Position;
 			else
-				offset = (Length - 1) - position;
+				offset = Length + position;
 
 			return baseStream.Seek(((offset / 2048) * 2352) + (offset % 2048) + 24, SeekOrigin.Begin);
 		}

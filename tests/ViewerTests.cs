@@ -129,6 +129,12 @@ namespace viewer
 				Assert.Equal(3000, r.Read(buf, 0, buf.Length));
 				Assert.Equal(Data(1000, 3000), buf);
 				Assert.Equal(4000, r.Position);
+
+				/* a read past the end stops at the end */
+				r.Seek(-144, SeekOrigin.End);
+				Assert.Equal(144, r.Read(buf, 0, buf.Length));
+				Assert.Equal(Data(6000, 144), buf[..144]);
+				Assert.Equal(r.Length, r.Position);
 			}
 		}
 
