@@ -149,7 +149,7 @@ namespace viewer
 
 		public int ReadInt32()
 		{
-			return (int)(ReadByte() | (ReadByte() << 8) | (ReadByte() << 16) | (ReadByte() << 24));
+			return ReadByte() | (ReadByte() << 8) | (ReadByte() << 16) | (ReadByte() << 24);
 		}
 
 		public UInt16 ReadUInt16()
