@@ -183,16 +183,16 @@ namespace viewer
 				return baseStream.Read(buffer, offset, count);
 
 			int amntread;
-			int block, bytesleft, read;
+			int pos, bytesleft, read;
 
 			amntread = 0;
 
 			while (amntread < count)
 			{
-				block = (int)Position;
+				pos = (int)Position;
 
 				/* readlength is 2048 - (position % 2048) */
-				bytesleft = 2048 - (block & 2047);
+				bytesleft = 2048 - (pos & 2047);
 
 				/* if what we have to read will not make us go over 
 				 * a block, read exactly the amount */
@@ -211,7 +211,7 @@ namespace viewer
 						break;
 					}
 
-					SeekSector((block >> 11) + 1);
+					SeekSector((pos >> 11) + 1);
 				}
 				/* we have to stop before the block ends */
 				else
